@@ -20,6 +20,12 @@ namespace MCommunication
         FailedToAcquireChannelLock,
     }
 
+    internal enum ConnStatus
+    {
+        Disconnected = 0,
+        Connected,
+    }
+
     internal enum WJ2534MessageType
     {
         UDSTransmit = 1,
@@ -28,6 +34,38 @@ namespace MCommunication
         StopPeriodicMessage = 4,
         ReadVBATT = 5,
         SetSTMIN = 6,
+    }
+
+    #endregion
+
+    #region Helper Types
+
+    /// <summary>
+    /// Whether a filter or periodic message was started, and the id the adapter gave it.
+    /// </summary>
+    internal class FilterIdResult
+    {
+        internal bool Success;
+        internal uint Id;
+    }
+
+    internal class Message
+    {
+        internal uint ArbId;
+        internal byte[] Data;
+    }
+
+    internal class UDSRequest
+    {
+        internal int TxArbId;
+        internal int RxArbId;
+        internal byte[] Data;
+    }
+
+    internal class UDSResponse
+    {
+        internal UDSStatus Status;
+        internal byte[] Data = new byte[0];
     }
 
     #endregion
