@@ -110,11 +110,11 @@ namespace MCommunication
             DisconnectEvent?.Invoke();
         }
 
-        // Hands a received message to the CAN log.
-        protected Message Received(uint arbId, byte[] data)
+        // Hands a sent or received message to the CAN log.
+        protected Message Logged(bool transmitted, uint arbId, byte[] data)
         {
             Message message = new Message { ArbId = arbId, Data = data };
-            canLog?.Add(false, message);
+            canLog?.Add(transmitted, message);
             return message;
         }
 
@@ -124,7 +124,7 @@ namespace MCommunication
             {
                 if (Write(tx, rx, data, timeout_mS))
                 {
-                    canLog?.Add(true, new Message { ArbId = tx, Data = data });
+                    Logged(true, tx, data);
                     return true;
                 }
             }

@@ -99,7 +99,7 @@ namespace MCommunication
             {
                 return null;
             }
-            return Received(ToUInt32BigEndian(msg.Data, 0), msg.Data[4..(int)msg.DataSize]);
+            return Logged(false, ToUInt32BigEndian(msg.Data, 0), msg.Data[4..(int)msg.DataSize]);
         }
 
         protected override Message Receive(uint rx, int timeout_mS)

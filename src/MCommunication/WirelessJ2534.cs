@@ -101,7 +101,7 @@ namespace MCommunication
         protected override Message Receive(uint rx, int timeout_mS)
         {
             byte[] reply = Read(WJ2534MessageType.UDSRequest, timeout_mS);
-            return reply == null ? null : Received(rx, reply);
+            return reply == null ? null : Logged(false, rx, reply);
         }
 
         // Each UDSRequest names its rx id, so the adapter needs no filter.
