@@ -199,3 +199,12 @@ uint32_t PassThruGetLastError(char *pErrorDescription)
     strcpy(pErrorDescription, lastError);
     return NOERROR;
 }
+
+uint32_t PassThruReadVersion(uint32_t DeviceID, char *pFirmwareVersion, char *pDllVersion, char *pApiVersion)
+{
+    CHECK_DEVICE(DeviceID);
+    strcpy(pFirmwareVersion, "1.0");
+    strcpy(pDllVersion, "1.0");
+    strcpy(pApiVersion, "04.04");
+    return NOERROR;
+}

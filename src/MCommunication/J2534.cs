@@ -103,7 +103,7 @@ namespace MCommunication
 
         //PassThruReadVersion(unsigned long DeviceID, char *pFirmwareVersion, char *pDllVersion, char *pApiVersion)
         [DllImport("op20pt32.dll")]
-        internal static extern uint PassThruReadVersion(uint DeviceID, char[] FirmwareVersion, char[] DllVer, char[] ApiVersion);
+        internal static extern uint PassThruReadVersion(uint DeviceID, [Out] char[] FirmwareVersion, [Out] char[] DllVer, [Out] char[] ApiVersion);
 
 
         //PassThruOpen(void *pName, ulong *pDeviceID)

@@ -34,6 +34,9 @@ namespace MTuner.Tests
             Assert.Equal(12.6, await j2534.GetBatteryVoltage());
             Assert.True(await j2534.SetInterframeDelay(0xF5));
             Assert.Null(j2534.GetCurrentNetwork());
+            char[] firmware = new char[80], dll = new char[80], api = new char[80];
+            Assert.Equal(0u, J2534.PassThruReadVersion(1, firmware, dll, api));
+            Assert.Equal("1.0 1.0 04.04", new string([.. firmware, ' ', .. dll, ' ', .. api]).Replace("\0", ""));
         }
 
         [Fact]
