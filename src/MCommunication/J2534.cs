@@ -125,7 +125,7 @@ namespace MCommunication
 
         //PassThruStopPeriodicMsg(ulong ChannelID, ulong MsgID)
         [DllImport("op20pt32.dll")]
-        internal static extern uint PassThruStopPeriodicMsg(uint ChannelID, uint pMsgID);
+        internal static extern uint PassThruStopPeriodicMsg(uint ChannelID, uint MsgID);
 
         //PassThruGetLastError(char *pErrorDescription)
         [DllImport("op20pt32.dll")]
@@ -142,7 +142,7 @@ namespace MCommunication
 
         //PassThruStopMsgFilter(ulong ChannelID, ulong MsgID)
         [DllImport("op20pt32.dll")]
-        internal static extern uint PassThruStopMsgFilter(uint ChannelID,uint pMsgID);
+        internal static extern uint PassThruStopMsgFilter(uint ChannelID,uint MsgID);
 
         //PassThruSetProgrammingVoltage(unsigned long DeviceID, unsigned long PinNumber, unsigned long Voltage)
         [DllImport("op20pt32.dll")]
@@ -382,9 +382,9 @@ namespace MCommunication
                 // raised on failure.
                 bool successFlag = true;
                 // Receives whatever the output argument gets. Its value is never read.
-                uint pInput = 0;
+                uint pOutput = 0;
                 // if IoctlCommand is CLEAR_RX_BUFFER, pInput should be null
-                if (PassThruIoctl(channelId, (uint)Command.CLEAR_RX_BUFFER, IntPtr.Zero, ref pInput) != (uint)J2534Err.STATUS_NOERROR)
+                if (PassThruIoctl(channelId, (uint)Command.CLEAR_RX_BUFFER, IntPtr.Zero, ref pOutput) != (uint)J2534Err.STATUS_NOERROR)
                 {
                     successFlag = false;
                 }
