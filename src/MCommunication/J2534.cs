@@ -425,10 +425,9 @@ namespace MCommunication
             internal static bool ReadBatteryVoltage(uint deviceId, ref uint voltage)
             {
                 bool successFlag = true;
-                IntPtr ioctlInput = IntPtr.Zero;
                 // Under J2534 the reading is written into voltage in millivolts, e.g. 12600 for
                 // 12.6 V. It is passed as the device ID, not a channel ID.
-                if (PassThruIoctl(deviceId, (uint)Command.READ_VBATT, ioctlInput, ref voltage) != (uint)J2534Err.STATUS_NOERROR)
+                if (PassThruIoctl(deviceId, (uint)Command.READ_VBATT, IntPtr.Zero, ref voltage) != (uint)J2534Err.STATUS_NOERROR)
                 {
                     successFlag = false;
                 }
